@@ -130,7 +130,7 @@ namespace UnityEngine
 
     public record struct Bounds(Vector3 center);
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public static class Physics
     {
@@ -140,9 +140,9 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Point }
 
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None }
 
     public class Light : Component
     {
