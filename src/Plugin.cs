@@ -19,7 +19,7 @@ namespace VargheimMining
         internal const string Flux = "VP_TemperingFlux";
         internal static ConfigEntry<int> ProspectLevel, RichLevel, PickLevel, HaulLevel, CrewLevel, MotherLevel, FluxLevel, FluxAmount;
         internal static ConfigEntry<float> ProspectRange, RichChance, PickWear, HaulFactor, CrewRange, CrewChance, MotherChance;
-        internal static ConfigEntry<string> Ores, Bars, FluxRecipe;
+        internal static ConfigEntry<string> Ores, HaulItems, FluxRecipe;
         internal static Plugin Instance;
 
         private float _next;
@@ -54,7 +54,7 @@ namespace VargheimMining
             MotherLevel = Config.Bind("Perks", "MotherlodeLevel", 100, "Motherlode level.");
             MotherChance = Config.Bind("Perks", "MotherlodeChance", 0.25f, "Motherlode: chance that a piece of a deposit you break drops double ore.");
             Ores = Config.Bind("Perks", "OreItems", "CopperOre,TinOre,IronScrap,IronOre,SilverOre,BlackMetalScrap,FlametalOre,FlametalOreNew,CopperScrap,Obsidian", "Items that count as ore for these perks.");
-            Bars = Config.Bind("Perks", "HaulItems", "Copper,Tin,Bronze,Iron,Silver,BlackMetal,Flametal,FlametalNew,CopperOre,TinOre,IronScrap,IronOre,SilverOre,BlackMetalScrap,FlametalOre,FlametalOreNew,CopperScrap", "Items made lighter by Ore hauler.");
+            HaulItems = Config.Bind("Perks", "HaulItems", "Copper,Tin,Bronze,Iron,Silver,BlackMetal,Flametal,FlametalNew,CopperOre,TinOre,IronScrap,IronOre,SilverOre,BlackMetalScrap,FlametalOre,FlametalOreNew,CopperScrap", "Items made lighter by Ore hauler.");
             Load();
             Config.SettingChanged += (s, e) => Load();
 
@@ -81,7 +81,7 @@ namespace VargheimMining
             // The sets are rebuilt whole on every setting change, and blank entries from stray
             // commas are dropped.
             OreSet = new HashSet<string>(Ores.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
-            HaulSet = new HashSet<string>(Bars.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
+            HaulSet = new HashSet<string>(HaulItems.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
         }
 
         private readonly Dictionary<int, GameObject> _glows = new Dictionary<int, GameObject>();
